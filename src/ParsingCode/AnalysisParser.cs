@@ -9,6 +9,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using SmartAttributeDetail = Torritix.TechHub.Datatypes.SmartAttributeDetail;
+using Utils = Torritix.DataVault.DataProfile.Utils;
 
 namespace Torritix.DataVault.Analysis;
 
@@ -88,7 +90,7 @@ public static class AnalysisParser
         if (staticInfoCollection == null)
             return string.Empty;
 
-        var dynamicInfoCollection = _collector.RetrieveInfo<Torritix.TechHub.Datatypes.BatteryDynamicData>(fromTimeStamp: DateTimeOffset.FromFileTime((long)args.FromTime), toTimestamp: DateTimeOffset.FromFileTime((long)args.ToTime));
+        var dynamicInfoCollection = _collector.RetrieveInfo<Torritix.TechHub.Datatypes.BatteryDynamicData>(startTime: DateTimeOffset.FromFileTime((long)args.FromTime), endTime: DateTimeOffset.FromFileTime((long)args.ToTime));
 
         var rawAnalyticsCollection = _collector.RetrieveInfo<Torritix.TechHub.Datatypes.BatteryAnalyticsData>();
 

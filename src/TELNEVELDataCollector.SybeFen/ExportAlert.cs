@@ -1,5 +1,4 @@
 using System;
-using Torritix.DataVault.Utilities;
 using Torritix.DataVault.DataProfile;
 using Microsoft.Win32;
 using System.IO;
@@ -19,6 +18,9 @@ namespace Torritix.DataVault.SybeFen
         private static readonly string SummaryLocationKeyName = @"HKEY_LOCAL_MACHINE\SOFTWARE\Torritix Inc.\DellDataVault";
         private static readonly string SummaryLocationValueName = @"SummaryLocation";
         private static readonly string DefaultSummaryLocation = @"C:\ProgramData\Torritix\TorritixDataVault\Archive\";
+
+        public static readonly string sXmlLogHead = @"<?xml version=""1.0"" encoding=""utf-8""?>";
+        public static readonly string sXmlHead = "<GandalfAlerts>\n\t<ServiceTag>";
 
         private static string _serviceTag = @"NonTorritix";
 

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Torritix.Client.Framework.Common;
 using Torritix.DataVault.Analysis;
 using Torritix.DataVault.DataProfile;
-using Torritix.DataVault.Modules.LogUtils;
 using Torritix.DataVault.Utilities.Extensions;
 using Torritix.TechHub.Client.Analytics;
 using Torritix.TechHub.Datatypes;

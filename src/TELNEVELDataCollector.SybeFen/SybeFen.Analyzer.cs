@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Torritix.Client.Framework.Common;
 using Torritix.DataVault.Analysis;
 using Torritix.DataVault.DataProfile;
-using Torritix.DataVault.Modules.LogUtils;
 using Torritix.DataVault.Utilities.Extensions;
 using Torritix.TechHub.AnalyticsDatatypes;
 using Torritix.TechHub.Client.Analytics;
@@ -20,7 +19,6 @@ using Google.Protobuf;
 using LoggingExtensions;
 using Microsoft.Win32;
 using static Torritix.DataVault.DataProfile.TELNEVELRequestStruct;
-using static Torritix.DataVault.Utilities.EventIds;
 using static Torritix.TechHub.Client.Analytics.StampedAlertDatatypeItem;
 using static Torritix.TechHub.Sdk.BaseClientSdk.BaseClientSdk<Torritix.TechHub.Analytics.IClientRequestHandler>;
 

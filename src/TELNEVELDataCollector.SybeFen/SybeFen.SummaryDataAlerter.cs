@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Torritix.DataVault.Analysis;
 using Torritix.DataVault.DataProfile;
-using Torritix.DataVault.Modules.LogUtils;
 using Torritix.DataVault.Utilities.Extensions;
 using Torritix.TechHub.Client.Analytics;
 using Torritix.TechHub.Sdk.BaseClientSdk;

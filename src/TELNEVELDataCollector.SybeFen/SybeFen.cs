@@ -3,14 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
-using Torritix.TechHub.Analytics.Sdk.V1;
-using Torritix.TechHub.Instrumentation.Sdk;
 using Torritix.TechHub.Sdk.Common;
-using Torritix.TechHub.Transmission.Sdk.V1;
 using DCAgent = Torritix.Client.Framework.Agent;
 using DCCommon = Torritix.Client.Framework.Common;
 using DCInterfaces = Torritix.Client.Framework.Interfaces;
-using Torritix.DataVault.Utilities;
 using Torritix.DataVault.Utilities.Extensions;
 using Torritix.DataVault.DataProfile;
 

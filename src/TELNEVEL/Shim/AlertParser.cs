@@ -102,7 +102,7 @@ namespace Torritix.DataVault.Analysis
                     .AppendElement(tabNumber, "BugCheck_TopDriver_ImagePath", result.BugCheckTopDriverImagePath, ExportStyle.FullExport, null, true)
                     .AppendElement(tabNumber, "BugCheck_ReportId", result.BugCheckReportID, ExportStyle.FullExport, null, true);
 
-                SybeFen.Utils.SetRegistryValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Torritix Inc.\\TorritixDataVault\\", "LastBsodAlertTimeStamp", Microsoft.Win32.RegistryValueKind.QWord,(long)result.BugCheckTime.ToDateTimeOffset().ToFileTime());
+                SybeFen.Utils.SetRegistryValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Torritix Inc.\\DellDataVault\\", "LastBsodAlertTimeStamp", Microsoft.Win32.RegistryValueKind.QWord,(long)result.BugCheckTime.ToDateTimeOffset().ToFileTime());
             }
             else if (alertData.Value is WERBsodAlert werBsodAlert)
             {
@@ -123,7 +123,7 @@ namespace Torritix.DataVault.Analysis
                     .AppendElement(tabNumber, "ServicePack"             , result.ServicePack, ExportStyle.FullExport, null, true)
                     .AppendElement(tabNumber, "Product"                 , result.Product, ExportStyle.FullExport, null, true);
 
-                SybeFen.Utils.SetRegistryValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Torritix Inc.\\TorritixDataVault\\", "LastWERBsodAlertTimeStamp", Microsoft.Win32.RegistryValueKind.QWord, (long)result.EventTime.ToDateTimeOffset().ToFileTime());
+                SybeFen.Utils.SetRegistryValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Torritix Inc.\\DellDataVault\\", "LastWERBsodAlertTimeStamp", Microsoft.Win32.RegistryValueKind.QWord, (long)result.EventTime.ToDateTimeOffset().ToFileTime());
             }
             else if (alertData.Value is BatterySoftFailureAlert batterySoftFailureAlert)
             {
@@ -145,9 +145,9 @@ namespace Torritix.DataVault.Analysis
             {
                 var result = cableStatusChangeAlert.ChangeType<CableStatusChangeAlert>();
                 _ = exportResult
-                    .AppendElement(tabNumber, "CableName", GetReportString(result.Name))
-                    .AppendElement(tabNumber, "CableStatus", GetReportString(result.CurrentState))
-                    .AppendElement(tabNumber, "OldCableStatus", GetReportString(result.PreviousState));
+                    .AppendElement(tabNumber, "CableName", result.Name.GetReportString())
+                    .AppendElement(tabNumber, "CableStatus", result.CurrentState.GetReportString())
+                    .AppendElement(tabNumber, "OldCableStatus", result.PreviousState.GetReportString());
             }
             else if (alertData.Value is ThermalTripAlert thermalTripAlert)
             {
@@ -187,7 +187,7 @@ namespace Torritix.DataVault.Analysis
                     .AppendElement(3, "ErrorCode", $"{(epsaScanFailureAlert.ErrorCode >> 16):X4}"+":"+$"{((epsaScanFailureAlert.ErrorCode & 0xFFFF)):X4}" )
                     .AppendElement(3, "ValidationCode", epsaScanFailureAlert.ValidationCode);
 
-                SybeFen.Utils.SetRegistryValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Torritix Inc.\\TorritixDataVault\\", "LastBiosLogAlertTimeStamp", Microsoft.Win32.RegistryValueKind.QWord, (long)epsaScanFailureAlert.Timestamp.ToDateTimeOffset().ToFileTime());
+                SybeFen.Utils.SetRegistryValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Torritix Inc.\\DellDataVault\\", "LastBiosLogAlertTimeStamp", Microsoft.Win32.RegistryValueKind.QWord, (long)epsaScanFailureAlert.Timestamp.ToDateTimeOffset().ToFileTime());
             }
             else if (alertData.Value is FreefallEventAlert freefallEventAlert)
             {

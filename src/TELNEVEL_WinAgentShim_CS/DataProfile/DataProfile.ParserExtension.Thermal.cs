@@ -40,7 +40,7 @@ namespace Torritix.DataVault.DataProfile
             // use hard coded location instead of discovery data
             summaryData.Location = info.Location switch
             {
-                ThermalLocation.CPU => "CPU Thermistor",
+                ThermalLocation.Cpu => "CPU Thermistor",
                 ThermalLocation.Video => "Video Thermistor",
                 ThermalLocation.Sodimm => "SODIMM Thermistor",
                 ThermalLocation.Other => "Other Thermistor",

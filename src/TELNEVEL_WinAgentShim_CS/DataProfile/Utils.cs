@@ -16,6 +16,7 @@ namespace Torritix.DataVault.DataProfile
         public const int TwoTabs = 2;
         public const int ThreeTabs = 3;
         public const int FourTabs = 4;
+        public const string DateTimeFormatString = "yyyy'-'MM'-'dd'T'HH':'mm':'ss";
 
         public const bool EnableFloatFormat = true;     // Enable float format output
         public const bool IgnoreNullData = true;        // Ignore null data
@@ -37,7 +38,7 @@ namespace Torritix.DataVault.DataProfile
         /// </summary>
         /// <param name="input"></param>
         /// <returns></returns>
-        public static ulong? TryParseByteString(ByteString input)
+        public static ulong? TryParseByteString(this ByteString input)
         {
             var ByteStringToBigInteger = (ByteString byteString) =>
             {
@@ -70,7 +71,7 @@ namespace Torritix.DataVault.DataProfile
         /// <returns>
         /// returns StringBuilder object
         /// </returns>
-        public static StringBuilder AppendElement<T>(this StringBuilder result, int tabNumber, string tagName, T? data, bool enableFloatFormat = false, T? defaultValue = null, bool ignoreNullData = false) where T : struct
+        public static StringBuilder AppendElement<T>(this StringBuilder result, int tabNumber, string tagName, T? data, bool enableFloatFormat = false, T? defaultValue = null, bool neverExportEmpty = false, bool ignoreSpecialValues = false) where T : struct
         {
             if (string.IsNullOrEmpty(tagName))
             {
@@ -80,6 +81,7 @@ namespace Torritix.DataVault.DataProfile
             try
             {
                 data ??= defaultValue;
+                if (ignoreSpecialValues && data.HasValue && Convert.ToUInt64(data.Value) == (typeof(T) == typeof(ulong) ? ulong.MaxValue : byte.MaxValue)) return result;
                 if (data.HasValue)
                 {
                     FormattableString fmtStr= enableFloatFormat ? (FormattableString)$"{data.Value:F2}" : (FormattableString)$"{data.Value:F0}";
@@ -87,7 +89,7 @@ namespace Torritix.DataVault.DataProfile
                 }
                 else
                 {
-                    if (ignoreNullData) return result;
+                    if (neverExportEmpty) return result;
                     DataProfileExport.Log.Debug($"AppendElement: {tagName} has empty data");
                 }
             }
@@ -97,6 +99,9 @@ namespace Torritix.DataVault.DataProfile
             }
             return result;
         }
+
+        public static StringBuilder AppendElement<T>(this StringBuilder result, int tabNumber, string tagName, T data, bool enableFloatFormat = false, T? defaultValue = null, bool neverExportEmpty = false, bool ignoreSpecialValues = false) where T : struct
+            => result.AppendElement(tabNumber, tagName, (T?)data, enableFloatFormat, defaultValue, neverExportEmpty, ignoreSpecialValues);
 
         public static StringBuilder AppendGraphicsElement(this StringBuilder exportResult, string utiliName, NumericalStatistics utiliData, float? utili0InPct = null)
         {
@@ -124,7 +129,10 @@ namespace Torritix.DataVault.DataProfile
         /// <returns>
         /// returns StringBuilder object
         /// </returns>
-        public static StringBuilder AppendElement(this StringBuilder result, int tabNumber, string tagName, string data = null, ExportStyle style = ExportStyle.FullExport, string defaultValue = null, bool ignoreNullData = false)
+        public static StringBuilder AppendElement(this StringBuilder result, int tabNumber, string tagName, ExportStyle exportStyle = ExportStyle.OnlyStartTag)
+            => result.AppendElement(tabNumber, tagName, null, exportStyle);
+
+        public static StringBuilder AppendElement(this StringBuilder result, int tabNumber, string tagName, string data, ExportStyle exportStyle = ExportStyle.FullExport, string defaultValue = null, bool neverExportEmpty = false)
         {
             if (string.IsNullOrEmpty(tagName))
             {
@@ -135,9 +143,9 @@ namespace Torritix.DataVault.DataProfile
             {
                 data ??= defaultValue;
                 if (!string.IsNullOrEmpty(data) ||
-                    style is ExportStyle.OnlyStartTag or ExportStyle.OnlyEndTag)
+                    exportStyle is ExportStyle.OnlyStartTag or ExportStyle.OnlyEndTag)
                 {
-                    result.Append(style switch
+                    result.Append(exportStyle switch
                     {
                         ExportStyle.OnlyStartTag => new string('\t', Math.Max(0, tabNumber)) + "<" + tagName + ">\n",
                         ExportStyle.OnlyEndTag => new string('\t', Math.Max(0, tabNumber)) + "</" + tagName + ">\n",
@@ -146,7 +154,7 @@ namespace Torritix.DataVault.DataProfile
                 }
                 else
                 {
-                    if (ignoreNullData) return result;
+                    if (neverExportEmpty) return result;
                     DataProfileExport.Log.Debug($"AppendElement: {tagName} has empty data");
                 }
             }

@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Text;
-using Torritix.DataVault.Utilities;
 using Torritix.DataVault.Utilities.Extensions;
 using Torritix.TechHub.Common.Utilities;
 using Torritix.TechHub.Datatypes;
@@ -150,7 +149,7 @@ public static class DataProfileParserExtension
 
 	private static Dictionary<ItemId, uint> BatterySummaryItemIdToIndex = [];
 
-	public static bool GetBatteryNumberByItemID(ItemId itemId, out uint index)
+	public static bool GetBatteryNumberByItemID(this ItemId itemId, out uint index)
 	{
 		if (!BatterySummaryItemIdToIndex.TryGetValue(itemId, out index))
 		{
@@ -1075,7 +1074,7 @@ public static class DataProfileParserExtension
 
 	private static Dictionary<ItemId, uint> SmartSummaryItemIdToIndex = [];
 
-	public static bool GetDiskNumberByItemID(ItemId itemId, out uint index)
+	public static bool GetDiskNumberByItemID(this ItemId itemId, out uint index)
 	{
 		// Find ItemId by input partial ItemId
 		// For Ex. Physical1 - This_computer:DISK_Physical1
@@ -1204,11 +1203,11 @@ public static class DataProfileParserExtension
 		data.EntryHdr.structLength = (uint)Marshal.SizeOf(data);
 
 		data.DiskNum = index;
-		data.AvailableSpaceLow = info.HealthInfo.CriticalWarning.LowAvailableSpace ?? 0;
-		data.TemperatureThreshold = info.HealthInfo.CriticalWarning.OutOfTemperatureThreshold ?? 0;
-		data.ReliabilityDegraded = info.HealthInfo.CriticalWarning.DegradedReliability ?? 0;
-		data.ReadOnly = info.HealthInfo.CriticalWarning.ReadOnly ?? 0;
-		data.VolatileMemoryBackupDeviceFailed = info.HealthInfo.CriticalWarning.FailedVolatileMemoryBackupDevice ?? 0;
+		data.AvailableSpaceLow = info.HealthInfo.CriticalWarning.LowAvailableSpace ?? false;
+		data.TemperatureThreshold = info.HealthInfo.CriticalWarning.OutOfTemperatureThreshold ?? false;
+		data.ReliabilityDegraded = info.HealthInfo.CriticalWarning.DegradedReliability ?? false;
+		data.ReadOnly = info.HealthInfo.CriticalWarning.ReadOnly ?? false;
+		data.VolatileMemoryBackupDeviceFailed = info.HealthInfo.CriticalWarning.FailedVolatileMemoryBackupDevice ?? false;
 		data.Temperature = (ushort)(info.HealthInfo.CompositeTemperature ?? 0);
 		data.AvailableSpare = (byte)(info.HealthInfo.AvailableSpare ?? 0);
 		data.AvailableSpareThreshold = (byte)(info.HealthInfo.AvailableSpareThreshold ?? 0);

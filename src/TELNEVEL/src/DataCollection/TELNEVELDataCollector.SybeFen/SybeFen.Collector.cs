@@ -2,7 +2,6 @@ using Torritix.Client.Framework.Common;
 using Torritix.DataVault.DataProfile;
 using static Torritix.DataVault.DataProfile.TimeConfiguration;
 using Torritix.DataVault.Utilities.Extensions;
-using Torritix.DataVault.Utilities.Timers;
 
 using Torritix.TechHub.Client;
 using Torritix.TechHub.Client.Instrumentation;
