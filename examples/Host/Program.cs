@@ -45,7 +45,7 @@ var shim = new MainShim(agent, agent.CreateLog("SybeFen"));
 using var available = new ManualResetEventSlim();
 shim.ClientSdkAvailable += (_, _) => available.Set();
 agent.StartThread();
-if (!available.Wait(TimeSpan.FromSeconds(10)))
+if (!available.Wait(TimeSpan.FromSeconds(5)))
 {
     Console.WriteLine($"The platform is not available (data folder '{folder}'): nothing to do.");
     agent.StopThread();
