@@ -2,7 +2,6 @@
 // dotnet run --project examples/Host -- <data-folder> <command> [arguments] [--from DATE] [--to DATE] [--chassis N] [--guid GUID]
 using System.Reflection;
 using System.Text.Json;
-using Google.Protobuf;
 using Torritix.Client.Framework.Agent;
 using Torritix.Client.Framework.Common;
 using Torritix.DataVault.DataProfile;
@@ -37,6 +36,7 @@ var request = new TELNEVELRequestStruct
     HardwareInfoGUID = options.GetValueOrDefault("guid", Guid.NewGuid().ToString()),
 };
 
+var started = DateTime.UtcNow;
 var agent = new Agent(new IFrameworkPlugin[]
 {
     new InstrumentationClientSdk(folder), new AnalyticsClientSdk(folder), new TransmissionClientSdk(folder),
@@ -113,5 +113,11 @@ switch (command)
         return 2;
 }
 
+var alerts = Torritix.DataVault.SybeFen.Utils.GetStringFromTELNEVELRegistry("SummaryLocation");
+if (command is "summary-alerts" or "periodic-alert" or "subscribe" && Directory.Exists(alerts))
+{
+    foreach (var file in new DirectoryInfo(alerts).GetFiles().Where(x => x.LastWriteTimeUtc >= started))
+        Console.WriteLine($"alert file written: {file.FullName}");
+}
 agent.StopThread();
 return 0;
