@@ -5,6 +5,7 @@ using Torritix.DataVault.DataProfile;
 using Torritix.DataVault.SybeFen;
 using Torritix.TechHub.AnalyticsDatatypes;
 using Torritix.TechHub.Datatypes;
+using Torritix.TechHub.Datatypes.DeviceQuery;
 using Torritix.TechHub.Sdk.BaseClientSdk;
 using Torritix.TechHub.Sdk.Common.Identifiers;
 using static Torritix.DataVault.DataProfile.TimeConfiguration;
@@ -69,12 +70,19 @@ public class JobTests
         using var platform = new Platform();
         platform.Add("Thermal_0", Now, new ThermalInfo { Location = ThermalLocation.Cpu, TemperatureInCelsius = 61 })
             .Add("Thermal_1", Now, new ThermalInfo { Location = ThermalLocation.Ambient, TemperatureInCelsius = 34 })
-            .Add("Fan_0", Now, Fan(2000));
+            .Add("Fan_0", Now, Fan(2000))
+            .Add("PowerPlan_0", Now, new PowerPlan { Name = "Balanced", ACMode = new() { SleepAfterSeconds = 600 }, DCMode = new() { DisplayBrightnessPercentage = 40 }, Active = true })
+            .Add("App_0", Now, new InstalledApplicationInfo { Name = "Notepad++", Version = "8.1" })
+            .Add("App_1", Now, new InstalledApplicationInfo { Name = "Notepad++", Version = "8.2" })
+            .Add("App_2", Now, new InstalledApplicationInfo { Name = "7-Zip" });
         Assert.True(platform.Start());
 
         var entries = platform.Collector.RetrieveInfo<ThermalInfo, ThermistorPeriodicDataEntry>()!;
         Assert.Equal([(0u, 61u), (1u, 34u)], entries.Select(x => (x.EntryData.ThermNum, x.EntryData.Temperature)).Order());
         Assert.All(entries, x => Assert.Equal((ulong)Now.ToFileTime(), x.EntryData.EntryHdr.TimeStamp));
+        var plan = Assert.Single(platform.Collector.RetrieveInfo<PowerPlan, PowerPlanEntryData>()!).EntryData;
+        Assert.Equal(("0", "600", "40"), (plan.AcDisplayBrightness, plan.AcSleepAfter, plan.DcDisplayBrightness));
+        Assert.Equal(2, platform.Collector.RetrieveInfo<InstalledApplicationInfo, ApplicationSummaryEntryData>()!.Count);
 
         Assert.Empty(platform.Collector.RetrieveInfo<FanData, ThermistorPeriodicDataEntry>()!);
         Assert.Contains("ParseProtoBufData not support FanData data", platform.Log);
@@ -99,7 +107,7 @@ public class JobTests
     }
 
     [Fact]
-    public void AnalysisReportJoinsTheAnalysisWithTheBatteryStaticInfo()
+    public void AnalysisReportJoinsTheAnalysisWithTheStaticInfo()
     {
         using var platform = new Platform();
         var discharge = new BatteryAnalysis.Types.DischargeSessions
@@ -110,7 +118,13 @@ public class JobTests
             DischargeCurrent = new(), DischargeVoltage = new(), DischargePower = new(),
         };
         platform.Add("Battery_1", Now.AddHours(-3), new BatteryStaticData { Name = "DELL 7FHHV", SerialNumber = 4242, Eppid = "CN0ABC" })
-            .Add("Battery_1", Now.AddHours(-1), new BatteryAnalysis { CycleCount = 17, DischargeData = discharge, ChargeData = new() { ChargeTimeInMinutes = 0 }, DwellData = new() { DwellTimeInMinutes = 0 } });
+            .Add("Battery_1", Now.AddHours(-1), new BatteryAnalysis { CycleCount = 17, DischargeData = discharge, ChargeData = new() { ChargeTimeInMinutes = 0 }, DwellData = new() { DwellTimeInMinutes = 0 } })
+            .Add("Disk_0", Now.AddHours(-1), new SmartAnalysis { TemperatureAverage = 41.5 })
+            .Add("Disk_0", Now.AddHours(-1), new SmartStaticInfo { ModelName = "NVMe PC801" })
+            .Add("Disk_0", Now.AddHours(-1), new PhysicalDiskStaticInfo { Type = PhysicalDiskStaticInfo.Types.DiskType.Ssd })
+            .Add("Aux_0", Now.AddHours(-1), new AuxiliaryStorageItem { Content = new() { DeviceInstanceId = "0", Nvme = new() {
+                IdentifyControllerData = new() { VendorSpecificInfo = new() { CustomizedControllerData = new() { Eppid = new() { Raw = "CN0SHORT" } } } },
+                HealthInfo = new() { CriticalWarning = new() }, CustomizedHealthInfo = new() } } });
         Assert.True(platform.Start());
 
         var xml = platform.Analyzer.GetAnalysisResultBy(platform.Request(Now.AddDays(-1), Now, (int)DDVLITE_ANALYSIS.BATTERY_DATA), platform.Collector);
@@ -123,6 +137,9 @@ public class JobTests
             "<Charge_Time_mins>0</Charge_Time_mins>", "<BatteryAnalytics>Absent</BatteryAnalytics>", "\t</Battery>\n" })
             Assert.Contains(element, xml);
         Assert.DoesNotContain("Charge_Number_Full_Charge_Sessions", xml);
+
+        xml = platform.Analyzer.GetAnalysisResultBy(platform.Request(Now.AddDays(-1), Now, (int)DDVLITE_ANALYSIS.SMART_NVME_DATA), platform.Collector);
+        Assert.Contains("\t\t<Name>SSD</Name>\n\t\t<ePPID>CN0SHORT</ePPID>\n\t\t<Model>NVMe PC801</Model>", xml);
     }
 
     [Fact]
@@ -184,15 +201,17 @@ public class JobTests
         Assert.Single(platform.AlertFiles());
     }
 
-    [Fact]
-    public void SubscribedAlertsBecomeFilesNamedWithTheServiceTag()
+    [Fact(Timeout = 60_000)]
+    public async Task SubscribedAlertsBecomeFilesNamedWithTheServiceTag()
     {
         using var platform = new Platform();
         platform.Add("Battery_1", Now.AddMinutes(-5), new BatterySoftFailureAlert { ManufacturerAccessCode = 0x1234, Eppid = "CN0ABC" });
         Assert.True(platform.Start());
 
         Assert.True(platform.Analyzer.InitAlert("SVC7TAG"));
-        for (var i = 0; i < 50 && platform.AlertFiles().Length == 0; i++) Thread.Sleep(100);
+        for (var i = 0; i < 50 && platform.AlertFiles().Length == 0; i++) await Task.Delay(100);
+        Assert.True(platform.Analyzer.StopAlertThread());
+        Assert.True(await Task.Run(platform.Analyzer.StopAlertThread));
         platform.Agent.StopThread();
 
         var file = Assert.Single(platform.AlertFiles());
@@ -201,7 +220,7 @@ public class JobTests
     }
 
     [Fact]
-    public void UploadIsRefusedAtTheSignatureCheckAndTheUploadTimeIsStored()
+    public void UploadIsRefusedAtTheSignatureCheckAndTheUploadTimeIsKept()
     {
         using var platform = new Platform();
         platform.Add("Fan_0", Now.AddMinutes(-5), Fan(2000));
@@ -217,7 +236,7 @@ public class JobTests
 
         Assert.Contains("Verify file failed: Not allowed upload data to the cloud.", platform.Log);
         Assert.False(Directory.Exists(Path.Combine(platform.Folder, "outbox")));
-        Assert.True(SybeFenUtils.GetFileTimestampDataFromTELNEVELRegistry("LastUploadDataToAstraTimeStamp") >= Now.ToFileTime());
+        Assert.Equal(0, SybeFenUtils.GetFileTimestampDataFromTELNEVELRegistry("LastUploadDataToAstraTimeStamp"));
     }
 
     [Fact]

@@ -828,7 +828,7 @@ public static class AnalysisParser
             var identifyControllerData = nvmeIdentifyControllerData?.Where(x => x.ItemId == item.ItemId)?.FirstOrDefault()?.Value;
             var isSSD = staticPhysicalDiskInfoCollection.Where(x => x.ItemId == item.ItemId).FirstOrDefault()?.Value?.Type == PhysicalDiskStaticInfo.Types.DiskType.Ssd;
 
-            var eppid1 = auxiliaryStorageItem?.Content?.Nvme?.IdentifyControllerData?.VendorSpecificInfo?.CustomizedControllerData?.Eppid?.Raw.ToString().Trim().Trim('\0', (char)0x08).Substring(0, 20);
+            var eppid1 = auxiliaryStorageItem?.Content?.Nvme?.IdentifyControllerData?.VendorSpecificInfo?.CustomizedControllerData?.Eppid?.Raw.ToString().Trim().Trim('\0', (char)0x08) is { } rawEppid ? rawEppid[..Math.Min(20, rawEppid.Length)] : null;
             var eppid2 = staticSmartInfo?.Eppid?.Trim().Trim('\0', (char)0x08);
             var eppid3 = identifyControllerData?.CustomizedControllerData?.Eppid?.Trim().Trim('\0', (char)0x08);
             var eppid = new List<string> { eppid2, eppid1, eppid3 }.FirstOrDefault(x => !string.IsNullOrEmpty(x), string.Empty);

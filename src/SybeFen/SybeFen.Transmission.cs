@@ -110,6 +110,7 @@ public class SybeFenTransmission : BaseShim
                 catch (Exception ex)
                 {
                     _log.Error_($"Error from {LogId}").Trace_($"RegistrationAppId: [DTPSHIM] Failed to register ClientSdk.\n{ex.Message}");
+                    IsInitialized = false;
                 }
             }
         }
@@ -177,7 +178,7 @@ public class SybeFenTransmission : BaseShim
         return config;
     }
 
-    public void TransmitDatatype(IList<Type> datatypes, TDUTypeId tduTypeId, DateTimeOffset fromTime = default, DateTimeOffset toTime = default)
+    public bool TransmitDatatype(IList<Type> datatypes, TDUTypeId tduTypeId, DateTimeOffset fromTime = default, DateTimeOffset toTime = default)
     {
         TransmissionId id = null;
         lock (_clientSdkSync)
@@ -185,7 +186,7 @@ public class SybeFenTransmission : BaseShim
             if (_clientSdk == null)
             {
                 _log.Warning_($"TransmitDatatype: ClientSdk is null");
-                return;
+                return false;
             }
             var status = _clientSdk.GetDtpStatusAsync().Result;
             if (status is not DtpStatus.Available)
@@ -197,7 +198,7 @@ public class SybeFenTransmission : BaseShim
             if (IsInitialized is false)
             {
                 _log.Warning_($"TransmitDatatype: ClientSdk isn't initialized");
-                return;
+                return false;
             }
 
             using var ct = new CancellationTokenSource();
@@ -237,13 +238,15 @@ public class SybeFenTransmission : BaseShim
                 {
                     _log.Error_($"Error from {LogId}").Warning_($"TransmitDatatype: Canceling Client SDK testing task as it did not finish on time");
                     ct.Cancel();
-                    return;
+                    return false;
                 }
                 _log.Info_($"TransmitDatatype: Get TransmissionId: {id}");
+                return true;
             }
             catch (Exception ex)
             {
                 _log.Error_($"Error from {LogId}").Debug_($"TransmitDatatype: Failed to retrieves {string.Join(", ", datatypes.Select(x => x.Name))}.\n{ex.Message}");
+                return false;
             }
         }
     }
@@ -287,17 +290,18 @@ public class SybeFenTransmission : BaseShim
             {
                 _log.Info($"{nameof(SendDataToServer)}: prepare data range from {(ft == rgStoredLastFileTime ? "registry" : "report")} time [{ft}] to now [{ed}].");
             }
+            var transmitted = true;
             if (shouldSendDaily)
             {
-                TransmitDatatype(allCollectDatatypes.ToImmutableList(), TDUTypeId.CollectionId);
-                TransmitDatatype(allAnalyticsDataTypes.ToImmutableList(), TDUTypeId.AnalysisId, ft, ed);
-                TransmitDatatype(allAnalyticalAlertDataTypes.ToImmutableList(), TDUTypeId.AnalyticalAlertId, ft, ed);
+                transmitted &= TransmitDatatype(allCollectDatatypes.ToImmutableList(), TDUTypeId.CollectionId);
+                transmitted &= TransmitDatatype(allAnalyticsDataTypes.ToImmutableList(), TDUTypeId.AnalysisId, ft, ed);
+                transmitted &= TransmitDatatype(allAnalyticalAlertDataTypes.ToImmutableList(), TDUTypeId.AnalyticalAlertId, ft, ed);
             }
             if (shouldSendHighPriority)
             {
-                TransmitDatatype(allRealTimeAlertDataTypes.ToImmutableList(), TDUTypeId.RealTimeAlertId, ft, ed);
+                transmitted &= TransmitDatatype(allRealTimeAlertDataTypes.ToImmutableList(), TDUTypeId.RealTimeAlertId, ft, ed);
             }
-            if (shouldSendDaily || shouldSendHighPriority)
+            if ((shouldSendDaily || shouldSendHighPriority) && transmitted)
             {
                 Utils.SetRegistryValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Torritix Inc.\DellDataVault\", "LastUploadDataToAstraTimeStamp", RegistryValueKind.QWord, ed.ToFileTime());
             }

@@ -104,6 +104,7 @@ namespace Torritix.DataVault.SybeFen
                 _alertSignal.Set();
 
                 _initOrStopCompletedSignal.WaitOne(); // wait for completion
+                IsSubscribed = false;
 
                 return true;
             }

@@ -155,6 +155,7 @@ namespace Torritix.DataVault.SybeFen
                     catch (Exception ex)
                     {
                         _log.Error_().Trace_($"{nameof(RegistrationAppId)}: [DTPSHIM] Failed to register ClientSdk.\n{ex.Message}");
+                        IsInitialized = false;
                     }
                 }
             }

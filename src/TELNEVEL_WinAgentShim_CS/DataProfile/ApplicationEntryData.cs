@@ -22,7 +22,7 @@ namespace Torritix.DataVault.DataProfile
             if (inMsg is InstalledApplicationInfo)
             {
                 _entryData.ParseInstalledApplicationInfo((InstalledApplicationInfo)inMsg, collectionTime);
-                if (_entryData.Name == null || ApplicationEntryDataCache.Records.Contains(_entryData.Name))
+                if (_entryData.Name == null || ApplicationEntryDataCache.Records.Any(x => x.SequenceEqual(_entryData.Name)))
                     return ParserResult.ParserSkip;
                 _entryData.EntryHdr.SubCode = 19u | ((uint)ApplicationEntryDataCache.Records.Count << 16);
                 ApplicationEntryDataCache.Records.Add(_entryData.Name);

@@ -1063,10 +1063,10 @@ public static class DataProfileParserExtension
 		data.EntryHdr.structLength = (uint)Marshal.SizeOf(data);
 
 		data.Name = info.Name?.ToUtf8FixedLengthBuffer(256);
-		data.AcDisplayBrightness = (info.ACMode.DisplayBrightnessPercentage ?? 0) > 100 ? "0" : info.ACMode.DisplayBrightnessPercentage!.Value.ToString();
+		data.AcDisplayBrightness = (info.ACMode.DisplayBrightnessPercentage ?? 0) > 100 ? "0" : info.ACMode.DisplayBrightnessPercentage.GetValueOrDefault().ToString();
 		data.AcSleepAfter = info.ACMode.SleepAfterSeconds?.ToString() ?? "0";
 		data.AcTurnOffDisplay = info.ACMode.TurnOffDisplayAfterSeconds?.ToString() ?? "0";
-		data.DcDisplayBrightness = (info.DCMode.DisplayBrightnessPercentage ?? 0) > 100 ? "0" : info.DCMode.DisplayBrightnessPercentage!.Value.ToString();
+		data.DcDisplayBrightness = (info.DCMode.DisplayBrightnessPercentage ?? 0) > 100 ? "0" : info.DCMode.DisplayBrightnessPercentage.GetValueOrDefault().ToString();
 		data.DcSleepAfter = info.DCMode.SleepAfterSeconds?.ToString() ?? "0";
 		data.DcTurnOffDisplay = info.DCMode.TurnOffDisplayAfterSeconds?.ToString() ?? "0";
 		data.Active = (bool)info.Active! ? "Yes" : "No";

@@ -44,7 +44,7 @@ namespace Torritix.DataVault.DataCollector
             var exceptions = string.Empty;
             try
             {
-                return ((T)Registry.GetValue(keyName, valueName, defaultValue), exceptions);
+                return ((T)(Registry.GetValue(keyName, valueName, defaultValue) ?? defaultValue), exceptions);
             }
             catch (System.Exception e)
             {

@@ -198,6 +198,7 @@ namespace Torritix.DataVault.SybeFen
                     } catch (Exception ex)
                     {
                         _log.Error_("Error from SybeFenCollector").Trace_("RegistrationAppId: [DTPSHIM] Failed to register ClientSdk.\n" + ex.Message);
+                        IsInitialized = false;
                     }
                 }
             } catch (Exception ex)

@@ -48,7 +48,7 @@ namespace Torritix.DataVault.SybeFen
 
             try
             {
-                return ((T)Microsoft.Win32.Registry.GetValue(keyName, valueName, defaultValue), errorMessage);
+                return ((T)(Microsoft.Win32.Registry.GetValue(keyName, valueName, defaultValue) ?? defaultValue), errorMessage);
             }
             catch (Exception ex)
             {
