@@ -149,7 +149,7 @@ public sealed class RuleTests : IDisposable
         {
             var entry = new ThermistorSummaryEntry();
             uint index = 0;
-            entry.ParseThermistorSummarycData(new ThermalInfo { Location = l, TemperatureInCelsius = 40 }, 1, ref index);
+            entry.ParseThermistorSummaryData(new ThermalInfo { Location = l, TemperatureInCelsius = 40 }, 1, ref index);
             return entry.Location;
         }
         Assert.Equal("CPU Thermistor", Location(ThermalLocation.Cpu));

@@ -177,13 +177,13 @@ namespace Torritix.DataVault.Analysis
                     >= 0x3000 and < 0x5000 => " PSA",
                     _ => " Unknown"
                 };
-                string eppsaText =
+                string epsaText =
                     "Fail" + DiagType + " V" + $"{epsaScanFailureAlert.DiagnosticVersion:X04}" +
                     $" Error {(epsaScanFailureAlert.ErrorCode >> 16):X04}" + ":" + $"{(epsaScanFailureAlert.ErrorCode & 0xFFFF):X04}" +
                     "." + " Validate Code : " + epsaScanFailureAlert.ValidationCode + " " + epsaScanFailureAlert.Description;
                 _ = exportResult
                     .AppendElement(3, "Time", epsaScanFailureAlert.Timestamp.ToDateTimeOffset().LocalDateTime.ToString("yyyy-MM-ddTHH:mm:ss"))
-                    .AppendElement(3, "Descr", eppsaText)
+                    .AppendElement(3, "Descr", epsaText)
                     .AppendElement(3, "ErrorCode", $"{(epsaScanFailureAlert.ErrorCode >> 16):X4}"+":"+$"{((epsaScanFailureAlert.ErrorCode & 0xFFFF)):X4}" )
                     .AppendElement(3, "ValidationCode", epsaScanFailureAlert.ValidationCode);
 

@@ -105,7 +105,7 @@ public static class AnalysisParser
                 var data = item.Value;
                 var exportDischargeResult = data.DischargeData;
                 var exportChargeResult = data.ChargeData;
-                var exportDwelResult = data.DwellData;
+                var exportDwellResult = data.DwellData;
 
                 exportResult
                     .AppendElement(1, "Battery", exportStyle: Utils.ExportStyle.OnlyStartTag)
@@ -223,14 +223,14 @@ public static class AnalysisParser
                             ));
                         })
                     )
-                  .AppendElement(2, "Dwell_Time_mins", exportDwelResult.DwellTimeInMinutes, defaultValue: 0)
-                  .AppendIf(exportDwelResult.DwellTimeInMinutes is not 0,
+                  .AppendElement(2, "Dwell_Time_mins", exportDwellResult.DwellTimeInMinutes, defaultValue: 0)
+                  .AppendIf(exportDwellResult.DwellTimeInMinutes is not 0,
                         () => exportResult
                         .AppendIf(ParamTable.IsEnabled(DpsParams.BATT_DWELL_AVG_RSOC), () =>
-                            exportResult.AppendElement(2, "Dwell_Avg_RSOC_Level", exportDwelResult.DwellRSOCLevelAverage))
+                            exportResult.AppendElement(2, "Dwell_Avg_RSOC_Level", exportDwellResult.DwellRSOCLevelAverage))
                         .AppendIf(ParamTable.IsEnabled(DpsParams.BATT_DWELL_TEMP), () =>
                             exportResult.AppendStatisticsToReport(
-                                "Dwell_Temp_Avg", exportDwelResult.DwellTemperaturInKelvin.Average, exportDwelResult.DwellTemperaturInKelvin.StandardDeviation, exportDwelResult.DwellTemperaturInKelvin.Maximum, exportDwelResult.DwellTemperaturInKelvin.Minimum
+                                "Dwell_Temp_Avg", exportDwellResult.DwellTemperaturInKelvin.Average, exportDwellResult.DwellTemperaturInKelvin.StandardDeviation, exportDwellResult.DwellTemperaturInKelvin.Maximum, exportDwellResult.DwellTemperaturInKelvin.Minimum
                         ))
                     )
                   .AppendElement(2, "BMUData", exportStyle: Utils.ExportStyle.OnlyStartTag);

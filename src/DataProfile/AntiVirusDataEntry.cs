@@ -5,7 +5,7 @@ namespace Torritix.DataVault.DataProfile;
 
 public class AntiVirusDataEntry : EntryDataBase<AntiVirusSummaryData>
 {
-    protected override ParserResult ParseProtoBufDataImpl(IMessage inMsg, ulong collectionTime, Torritix.TechHub.Sdk.Common.Identifiers.ItemId c, ref uint index)
+    protected override ParserResult ParseProtoBufDataImpl(IMessage inMsg, ulong collectionTime, Torritix.TechHub.Sdk.Common.Identifiers.ItemId itemId, ref uint index)
     {
         if (inMsg is not SecurityProductInfo)
         {

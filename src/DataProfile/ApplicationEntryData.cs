@@ -12,7 +12,7 @@ namespace Torritix.DataVault.DataProfile
     public class ApplicationSummaryEntryData : EntryDataBase<ApplicationSummaryDataProfile>
     {
         protected override ParserResult ParseProtoBufDataImpl(IMessage inMsg, ulong collectionTime,
-            ItemId c,
+            ItemId itemId,
             ref uint index)
         {
             if (0 == index)
@@ -36,12 +36,12 @@ namespace Torritix.DataVault.DataProfile
     public class ApplicationCrashEntryData : EntryDataBase<ApplicationCrashDataProfile>
     {
         protected override ParserResult ParseProtoBufDataImpl(IMessage inMsg, ulong collectionTime,
-            ItemId c,
+            ItemId itemId,
             ref uint index)
         {
             if (inMsg is ApplicationCrashEvent crashInfo)
             {
-                return DataProfileParserExtention.ParseApplicationCrashEvent(ref _entryData, crashInfo);
+                return DataProfileParserExtension.ParseApplicationCrashEvent(ref _entryData, crashInfo);
             }
 
             return ParserResult.ParserNotSupported;

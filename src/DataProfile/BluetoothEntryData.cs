@@ -15,7 +15,7 @@ namespace Torritix.DataVault.DataProfile
     public class BluetoothDataEntry : EntryDataBase<BluetoothSummaryData>
     {
         protected override ParserResult ParseProtoBufDataImpl(IMessage inMsg, ulong collectionTime,
-            ItemId c,
+            ItemId itemId,
             ref uint index)
         {
             return ParserResult.ParserNotSupported;

@@ -7,7 +7,7 @@ namespace Torritix.DataVault.DataProfile
     public class CableEntryData : EntryDataBase<CableDataProfile>
     {
         protected override ParserResult ParseProtoBufDataImpl(IMessage inMsg, ulong collectionTime,
-            ItemId c,
+            ItemId itemId,
             ref uint index)
         {
             if (inMsg is CableInfo)

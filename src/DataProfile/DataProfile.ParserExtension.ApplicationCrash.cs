@@ -3,7 +3,7 @@ using Torritix.TechHub.Datatypes;
 
 namespace Torritix.DataVault.DataProfile
 {
-    public static partial class DataProfileParserExtention
+    public static partial class DataProfileParserExtension
     {
 
         public static ParserResult ParseApplicationCrashEvent(this ref ApplicationCrashDataProfile data, ApplicationCrashEvent info)

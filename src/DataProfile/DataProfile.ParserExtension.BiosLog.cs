@@ -3,7 +3,7 @@ using Torritix.TechHub.Datatypes;
 
 namespace Torritix.DataVault.DataProfile
 {
-    public static partial class DataProfileParserExtention
+    public static partial class DataProfileParserExtension
     {
         static void BuildupAndParseFromAttribute(ref BiosLogDataProfile data, BiosLogAttributes attr)
         {
@@ -139,30 +139,30 @@ namespace Torritix.DataVault.DataProfile
             // since we have another type "DiagnosticVersion", we need to construct the 
             // complete error information ourself. The ValidationCode and Error Message
             // are pasred from Agent "as is".
-            string diagnostcStr;
+            string diagnosticStr;
             switch (moduleType)
             {
                 case >= 0x0300 and < 0x1000:  // [0x0300 - 0x1000): MpMemory
-                    diagnostcStr = " MpMemory";
+                    diagnosticStr = " MpMemory";
                     break;
                 case >= 0x1200 and < 0x3000:  // [0x1200 - 0x3000): TorritixDiag
-                    diagnostcStr = " TorritixDiag";
+                    diagnosticStr = " TorritixDiag";
                     break;
                 case >= 0x3000 and < 0x5000:  // [0x3000 - 0x5000): PSA
-                    diagnostcStr = " PSA";
+                    diagnosticStr = " PSA";
                     break;
                 case >= 0x9900 and <= 0x9999:  // [0x9900 - 0x9999]: unreleased
-                    diagnostcStr = " Unreleased";
+                    diagnosticStr = " Unreleased";
                     break;
                 default:
-                    diagnostcStr = " Unknown";
+                    diagnosticStr = " Unknown";
                     break;
             }
 
             // EventDescr
             data.EventDescr.WideStr = (
                 string.Format("Fail{0} V{1}",
-                    diagnostcStr,
+                    diagnosticStr,
                     moduleType.ToString("X04")) + // version
                 string.Format(" Error {0:X04}:{1:X04}.",
                     (info.ErrorCode ?? 0) >> 16,// Device Index

@@ -3,7 +3,7 @@ using Torritix.TechHub.Datatypes;
 
 namespace Torritix.DataVault.DataProfile
 {
-    public static partial class DataProfileParserExtention
+    public static partial class DataProfileParserExtension
     {
         public static void ParseFanPeriodicData(this ref FanPeriodicEntry periodicData, FanData info, ulong collectionTime, ref uint index)
         {

@@ -4,7 +4,7 @@ using Torritix.TechHub.Datatypes;
 
 namespace Torritix.DataVault.DataProfile
 {
-    public static partial class DataProfileParserExtention
+    public static partial class DataProfileParserExtension
     {
         public static void ParseThermistorPeriodicData(this ref ThermistorPeriodicEntry periodicData, ThermalInfo info, ulong collectionTime, ref uint index)
         {
@@ -22,7 +22,7 @@ namespace Torritix.DataVault.DataProfile
             periodicData.Temperature = (uint)info.TemperatureInCelsius.Value;
         }
 
-        public static void ParseThermistorSummarycData(this ref ThermistorSummaryEntry summaryData, ThermalInfo info, ulong collectionTime, ref uint index)
+        public static void ParseThermistorSummaryData(this ref ThermistorSummaryEntry summaryData, ThermalInfo info, ulong collectionTime, ref uint index)
         {
             if (info == null)
             {

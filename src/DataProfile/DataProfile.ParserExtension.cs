@@ -15,7 +15,7 @@ namespace Torritix.DataVault.DataProfile;
 /// <summary>
 /// DataProfile Parser extension
 /// </summary>
-public static class DataProfileParserExtension
+public static partial class DataProfileParserExtension
 {
 	public static void ParseAntiVirusInfo(this ref AntiVirusSummaryData data, SecurityProductInfo info, ulong collectionTime)
 	{
@@ -860,7 +860,7 @@ public static class DataProfileParserExtension
 		data.GpuInfo[index].FrameBufferSizeMB = info.FrameBufferMb!.Value;
 	}
 
-	public static void PaserOperatingSystemInfo(this ref OperatingSystemInformationSummData data, OperatingSystemInfo info, ulong collectionTime)
+	public static void ParseOperatingSystemInfo(this ref OperatingSystemInformationSummData data, OperatingSystemInfo info, ulong collectionTime)
 	{
 		if (info is null)
 		{
@@ -1050,7 +1050,7 @@ public static class DataProfileParserExtension
 		}
 	}
 
-	public static void PaserPowerPlan(this ref PowerPlanDataProfile data, PowerPlan info, ulong collectionTime)
+	public static void ParsePowerPlan(this ref PowerPlanDataProfile data, PowerPlan info, ulong collectionTime)
 	{
 		if (info is null)
 		{

@@ -16,7 +16,7 @@ namespace Torritix.DataVault.DataProfile
     public class EpsaLogEntryData : EntryDataBase<BiosLogDataProfile>
     {
         protected override ParserResult ParseProtoBufDataImpl(IMessage inMsg, ulong collectionTime,
-            ItemId c,
+            ItemId itemId,
             ref uint index)
         {
             if (inMsg is EpsaLog)

@@ -12,7 +12,7 @@ namespace Torritix.DataVault.DataProfile
             {
                 return ParserResult.ParserNotSupported;
             }
-            DataProfileParserExtension.PaserPowerPlan(ref _entryData, powerPlan, collectionTime);
+            DataProfileParserExtension.ParsePowerPlan(ref _entryData, powerPlan, collectionTime);
             return ParserResult.ParserSuccess;
         }
     }

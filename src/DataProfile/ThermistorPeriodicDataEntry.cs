@@ -21,7 +21,7 @@ namespace Torritix.DataVault.DataProfile
                 DataProfileExport.Log.Debug($"{nameof(ThermistorPeriodicDataEntry)}: skip data {index}");
                 return ParserResult.ParserSkip;
             }
-            DataProfileParserExtention.ParseThermistorPeriodicData(ref _entryData, thermalInfo, collectionTime, ref index);
+            DataProfileParserExtension.ParseThermistorPeriodicData(ref _entryData, thermalInfo, collectionTime, ref index);
             return ParserResult.ParserSuccess;
         }
     }

@@ -17,7 +17,7 @@ namespace Torritix.DataVault.DataProfile
                 DataProfileExport.Log.Debug($"{nameof(ThermistorSummaryDataEntry)}: skip data {index}");
                 return ParserResult.ParserSkip;
             }
-            DataProfileParserExtention.ParseThermistorSummarycData(ref _entryData, thermalInfo, collectionTime, ref index);
+            DataProfileParserExtension.ParseThermistorSummaryData(ref _entryData, thermalInfo, collectionTime, ref index);
             return ParserResult.ParserSuccess;
         }
     }

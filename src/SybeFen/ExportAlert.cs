@@ -26,9 +26,9 @@ namespace Torritix.DataVault.SybeFen
 
         private static object _exportLock = new object();
 
-        public static void SetServiceTag(string sercieTag)
+        public static void SetServiceTag(string serviceTag)
         {
-            _serviceTag = string.IsNullOrEmpty(sercieTag) ? _serviceTag : sercieTag;
+            _serviceTag = string.IsNullOrEmpty(serviceTag) ? _serviceTag : serviceTag;
         }
 
         public static void ToFile(string content)

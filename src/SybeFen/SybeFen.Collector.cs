@@ -272,14 +272,14 @@ namespace Torritix.DataVault.SybeFen
                             }
                         }
                     });
-                    var delayExtention = protobufTypeName == typeof(BsodEvent).Name
+                    var delayExtension = protobufTypeName == typeof(BsodEvent).Name
                                          ? TimeSpan.FromMinutes(15)
                                          : TimeSpan.Zero;
-                    if (delayExtention != TimeSpan.Zero)
+                    if (delayExtension != TimeSpan.Zero)
                     {
-                        _log.Warning_($"{logPrefix}: Starting ClientSdk collect/retrieve task. (waiting for {(TaskTimeout + delayExtention).TotalMinutes} minutes)");
+                        _log.Warning_($"{logPrefix}: Starting ClientSdk collect/retrieve task. (waiting for {(TaskTimeout + delayExtension).TotalMinutes} minutes)");
                     }
-                    if (!collectRetrieveTask.Wait(TaskTimeout + delayExtention))
+                    if (!collectRetrieveTask.Wait(TaskTimeout + delayExtension))
                     {
                         _log.Error_("Error from SybeFenCollector").Warning_($"{logPrefix}: Canceling ClientSdk collect/retrieve task due to not finish on time");
                         cancellationTokenSource.Cancel();

@@ -250,20 +250,20 @@ public class SybeFenTransmission : BaseShim
             }
         }
     }
-    private void GetUploadStateFromRegistery(out bool shouldSendDailyData, out bool shouldSendHighPriorityAlerts)
+    private void GetUploadStateFromRegistry(out bool shouldSendDailyData, out bool shouldSendHighPriorityAlerts)
     {
         var (sendDailyData, errMsg0) = Utils.GetRegistryValueAndReSetIfTypeMismatched(@"HKEY_LOCAL_MACHINE\SOFTWARE\TORRITIX\Torritix.DataVault.DataCollector.SubAgent\UploadConfiguration\", "SendDailyData", 0, RegistryValueKind.DWord, 0);
         if (!string.IsNullOrEmpty(errMsg0))
         {
             DataProfileExport.Log.Error(errMsg0);
         }
-        var (hightPriorityAlerts, errMsg1) = Utils.GetRegistryValueAndReSetIfTypeMismatched(@"HKEY_LOCAL_MACHINE\SOFTWARE\TORRITIX\Torritix.DataVault.DataCollector.SubAgent\UploadConfiguration\", "SendHighPriorityAlerts", 0, RegistryValueKind.DWord, 0);
+        var (highPriorityAlerts, errMsg1) = Utils.GetRegistryValueAndReSetIfTypeMismatched(@"HKEY_LOCAL_MACHINE\SOFTWARE\TORRITIX\Torritix.DataVault.DataCollector.SubAgent\UploadConfiguration\", "SendHighPriorityAlerts", 0, RegistryValueKind.DWord, 0);
         if (!string.IsNullOrEmpty(errMsg1))
         {
             DataProfileExport.Log.Error(errMsg1);
         }
         shouldSendDailyData = sendDailyData > 0;
-        shouldSendHighPriorityAlerts = hightPriorityAlerts > 0;
+        shouldSendHighPriorityAlerts = highPriorityAlerts > 0;
     }
 
     /// <summary>
@@ -285,7 +285,7 @@ public class SybeFenTransmission : BaseShim
         SetSybeFenCollectorAndAnalyser(collector, analyzer);
         try
         {
-            GetUploadStateFromRegistery(out var shouldSendDaily, out var shouldSendHighPriority);
+            GetUploadStateFromRegistry(out var shouldSendDaily, out var shouldSendHighPriority);
             if (shouldSendDaily || shouldSendHighPriority)
             {
                 _log.Info($"{nameof(SendDataToServer)}: prepare data range from {(ft == rgStoredLastFileTime ? "registry" : "report")} time [{ft}] to now [{ed}].");
