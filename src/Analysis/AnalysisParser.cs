@@ -403,13 +403,13 @@ public static class AnalysisParser
             {
                 if (ParamTable.IsEnabled(DpsParams.PM_PCTPROCTIME))
                 {
-                    foreach (var item1 in data.LogicalProcessors)
+                    foreach (var logicalProcessor in data.LogicalProcessors)
                     {
                         exportResult.AppendElement(1, "Logical_Processor", exportStyle: Utils.ExportStyle.OnlyStartTag)
                             .AppendElement(2, "HardwareInfoGUID", args.HardwareInfoGUID).
                             AppendElement(2, "Index", $"{index++}")
-                            .AppendElement(2, "Used_Pct", item1.AverageCpuUsed)
-                            .AppendElement(2, "Avg_Utilization_Pct", item1.UsageStatistics.Average)
+                            .AppendElement(2, "Used_Pct", logicalProcessor.AverageCpuUsed)
+                            .AppendElement(2, "Avg_Utilization_Pct", logicalProcessor.UsageStatistics.Average)
                             .AppendElement(1, "Logical_Processor", exportStyle: Utils.ExportStyle.OnlyEndTag);
                     }
                 }
@@ -828,10 +828,10 @@ public static class AnalysisParser
             var identifyControllerData = nvmeIdentifyControllerData?.Where(x => x.ItemId == item.ItemId)?.FirstOrDefault()?.Value;
             var isSSD = staticPhysicalDiskInfoCollection.Where(x => x.ItemId == item.ItemId).FirstOrDefault()?.Value?.Type == PhysicalDiskStaticInfo.Types.DiskType.Ssd;
 
-            var eppid1 = auxiliaryStorageItem?.Content?.Nvme?.IdentifyControllerData?.VendorSpecificInfo?.CustomizedControllerData?.Eppid?.Raw.ToString().Trim().Trim('\0', (char)0x08) is { } rawEppid ? rawEppid[..Math.Min(20, rawEppid.Length)] : null;
-            var eppid2 = staticSmartInfo?.Eppid?.Trim().Trim('\0', (char)0x08);
-            var eppid3 = identifyControllerData?.CustomizedControllerData?.Eppid?.Trim().Trim('\0', (char)0x08);
-            var eppid = new List<string> { eppid2, eppid1, eppid3 }.FirstOrDefault(x => !string.IsNullOrEmpty(x), string.Empty);
+            var filterDriverEppid = auxiliaryStorageItem?.Content?.Nvme?.IdentifyControllerData?.VendorSpecificInfo?.CustomizedControllerData?.Eppid?.Raw.ToString().Trim().Trim('\0', (char)0x08) is { } rawEppid ? rawEppid[..Math.Min(20, rawEppid.Length)] : null;
+            var staticSmartEppid = staticSmartInfo?.Eppid?.Trim().Trim('\0', (char)0x08);
+            var controllerEppid = identifyControllerData?.CustomizedControllerData?.Eppid?.Trim().Trim('\0', (char)0x08);
+            var eppid = new List<string> { staticSmartEppid, filterDriverEppid, controllerEppid }.FirstOrDefault(x => !string.IsNullOrEmpty(x), string.Empty);
 
             exportResult.AppendElement(1, "Smart", exportStyle: Utils.ExportStyle.OnlyStartTag)
                 .AppendElement(2, "HardwareInfoGUID", args.HardwareInfoGUID)

@@ -252,15 +252,15 @@ public class SybeFenTransmission : BaseShim
     }
     private void GetUploadStateFromRegistry(out bool shouldSendDailyData, out bool shouldSendHighPriorityAlerts)
     {
-        var (sendDailyData, errMsg0) = Utils.GetRegistryValueAndReSetIfTypeMismatched(@"HKEY_LOCAL_MACHINE\SOFTWARE\TORRITIX\Torritix.DataVault.DataCollector.SubAgent\UploadConfiguration\", "SendDailyData", 0, RegistryValueKind.DWord, 0);
-        if (!string.IsNullOrEmpty(errMsg0))
+        var (sendDailyData, sendDailyDataError) = Utils.GetRegistryValueAndReSetIfTypeMismatched(@"HKEY_LOCAL_MACHINE\SOFTWARE\TORRITIX\Torritix.DataVault.DataCollector.SubAgent\UploadConfiguration\", "SendDailyData", 0, RegistryValueKind.DWord, 0);
+        if (!string.IsNullOrEmpty(sendDailyDataError))
         {
-            DataProfileExport.Log.Error(errMsg0);
+            DataProfileExport.Log.Error(sendDailyDataError);
         }
-        var (highPriorityAlerts, errMsg1) = Utils.GetRegistryValueAndReSetIfTypeMismatched(@"HKEY_LOCAL_MACHINE\SOFTWARE\TORRITIX\Torritix.DataVault.DataCollector.SubAgent\UploadConfiguration\", "SendHighPriorityAlerts", 0, RegistryValueKind.DWord, 0);
-        if (!string.IsNullOrEmpty(errMsg1))
+        var (highPriorityAlerts, highPriorityAlertsError) = Utils.GetRegistryValueAndReSetIfTypeMismatched(@"HKEY_LOCAL_MACHINE\SOFTWARE\TORRITIX\Torritix.DataVault.DataCollector.SubAgent\UploadConfiguration\", "SendHighPriorityAlerts", 0, RegistryValueKind.DWord, 0);
+        if (!string.IsNullOrEmpty(highPriorityAlertsError))
         {
-            DataProfileExport.Log.Error(errMsg1);
+            DataProfileExport.Log.Error(highPriorityAlertsError);
         }
         shouldSendDailyData = sendDailyData > 0;
         shouldSendHighPriorityAlerts = highPriorityAlerts > 0;

@@ -87,13 +87,13 @@ namespace Torritix.DataVault.SybeFen
 
                         shim?.UnregisterAsync()?.Wait();
                     }
-                    catch (TechHub.Sdk.Exceptions.Configuration.ClientNotRegisteredException ex1)
+                    catch (TechHub.Sdk.Exceptions.Configuration.ClientNotRegisteredException ex)
                     {
-                        _log.Warning_("Error from SybeFen").Trace_("Unregister: [DTPSHIM] TELNEVEL client has been unregistered already." + "\n" + ex1.Message);
+                        _log.Warning_("Error from SybeFen").Trace_("Unregister: [DTPSHIM] TELNEVEL client has been unregistered already." + "\n" + ex.Message);
                     }
-                    catch ( Exception ex2)
+                    catch ( Exception ex)
                     {
-                        _log.Error_("Unregister(): [DTPSHIM] UnregisterAsync " + ex2.Message);
+                        _log.Error_("Unregister(): [DTPSHIM] UnregisterAsync " + ex.Message);
                         result = false;
                     }
 
@@ -147,10 +147,10 @@ namespace Torritix.DataVault.SybeFen
                         toInit.RegistrationAppId();
                     }
 
-                    var inited = _shimList?.Where(x => !x.IsInitialized);
-                    if (inited.Any(x => x.ShimLayerType != SubAgentType.TransmissionSubAgent))
+                    var stillNotInitialized = _shimList?.Where(x => !x.IsInitialized);
+                    if (stillNotInitialized.Any(x => x.ShimLayerType != SubAgentType.TransmissionSubAgent))
                     {
-                        foreach (var item in inited)
+                        foreach (var item in stillNotInitialized)
                         {
                             _log.Error($"{nameof(DtpAvailabilityChanged)} availability event from {sender} comes but {item} instance hasn't been established.");
                         }
