@@ -91,7 +91,7 @@ namespace Torritix.DataVault.Analysis
         {
             if(alertData.Value is BsodAlert bsodAlert)
             {
-                var result = bsodAlert.ChangeType<BsodAlert>().BsodPeriodicData;
+                var result = bsodAlert.BsodPeriodicData;
                 _ = exportResult.AppendElement(tabNumber, "BugCheck_Time", result.BugCheckTime.ToDateTime().ToUniversalTime().ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss"))
                     .AppendElement(tabNumber, "BugCheck_String", result.BugCheckString)
                     .AppendElement(tabNumber, "BugCheck_FileName", result.DumpFilePath)
@@ -102,11 +102,11 @@ namespace Torritix.DataVault.Analysis
                     .AppendElement(tabNumber, "BugCheck_TopDriver_ImagePath", result.BugCheckTopDriverImagePath, ExportStyle.FullExport, null, true)
                     .AppendElement(tabNumber, "BugCheck_ReportId", result.BugCheckReportID, ExportStyle.FullExport, null, true);
 
-                SybeFen.Utils.SetRegistryValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Torritix Inc.\\DellDataVault\\", "LastBsodAlertTimeStamp", Microsoft.Win32.RegistryValueKind.QWord,(long)result.BugCheckTime.ToDateTimeOffset().ToFileTime());
+                SybeFen.Utils.SetRegistryValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Torritix Inc.\\DellDataVault\\", "LastBsodAlertTimeStamp", Microsoft.Win32.RegistryValueKind.QWord,result.BugCheckTime.ToDateTimeOffset().ToFileTime());
             }
             else if (alertData.Value is WERBsodAlert werBsodAlert)
             {
-                var result = werBsodAlert.ChangeType<WERBsodAlert>().WERBsodPeriodicData;
+                var result = werBsodAlert.WERBsodPeriodicData;
                 _ = exportResult.AppendElement(tabNumber, "EventLoggedTimeUTC"      , result.EventTime.ToDateTime().ToUniversalTime().ToString("yyyy'-'MM'-'dd'T'HH':'mm':'sszzz"))
                     .AppendElement(tabNumber, "EventLoggedTimeLocal"    , result.EventTime.ToDateTime().ToLocalTime().ToString("yyyy'-'MM'-'dd'T'HH':'mm':'sszzz"))
                     .AppendElement(tabNumber, "ReportId"                , result.ReportId)
@@ -123,39 +123,35 @@ namespace Torritix.DataVault.Analysis
                     .AppendElement(tabNumber, "ServicePack"             , result.ServicePack, ExportStyle.FullExport, null, true)
                     .AppendElement(tabNumber, "Product"                 , result.Product, ExportStyle.FullExport, null, true);
 
-                SybeFen.Utils.SetRegistryValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Torritix Inc.\\DellDataVault\\", "LastWERBsodAlertTimeStamp", Microsoft.Win32.RegistryValueKind.QWord, (long)result.EventTime.ToDateTimeOffset().ToFileTime());
+                SybeFen.Utils.SetRegistryValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Torritix Inc.\\DellDataVault\\", "LastWERBsodAlertTimeStamp", Microsoft.Win32.RegistryValueKind.QWord, result.EventTime.ToDateTimeOffset().ToFileTime());
             }
             else if (alertData.Value is BatterySoftFailureAlert batterySoftFailureAlert)
             {
-                var result = batterySoftFailureAlert.ChangeType<BatterySoftFailureAlert>();
                 _ = exportResult
                     .AppendElement(tabNumber, "BatteryNum", 1u)
-                    .AppendElement(tabNumber, "MACode", $"0x{result.ManufacturerAccessCode:x4}")
-                    .AppendElement(tabNumber, "ePPID", result.Eppid);
+                    .AppendElement(tabNumber, "MACode", $"0x{batterySoftFailureAlert.ManufacturerAccessCode:x4}")
+                    .AppendElement(tabNumber, "ePPID", batterySoftFailureAlert.Eppid);
             }
             else if (alertData.Value is BatteryPermanentFailureAlert batteryPermanentFailureAlert)
             {
-                var result = batteryPermanentFailureAlert.ChangeType<BatteryPermanentFailureAlert>();
                 _ = exportResult
                     .AppendElement(tabNumber, "BatteryNum", 1u)
-                    .AppendElement(tabNumber, "MACode", $"0x{result.ManufacturerAccessCode:x4}")
-                    .AppendElement(tabNumber, "ePPID", result.Eppid);
+                    .AppendElement(tabNumber, "MACode", $"0x{batteryPermanentFailureAlert.ManufacturerAccessCode:x4}")
+                    .AppendElement(tabNumber, "ePPID", batteryPermanentFailureAlert.Eppid);
             }
             else if (alertData.Value is CableStatusChangeAlert cableStatusChangeAlert)
             {
-                var result = cableStatusChangeAlert.ChangeType<CableStatusChangeAlert>();
                 _ = exportResult
-                    .AppendElement(tabNumber, "CableName", result.Name.GetReportString())
-                    .AppendElement(tabNumber, "CableStatus", result.CurrentState.GetReportString())
-                    .AppendElement(tabNumber, "OldCableStatus", result.PreviousState.GetReportString());
+                    .AppendElement(tabNumber, "CableName", cableStatusChangeAlert.Name.GetReportString())
+                    .AppendElement(tabNumber, "CableStatus", cableStatusChangeAlert.CurrentState.GetReportString())
+                    .AppendElement(tabNumber, "OldCableStatus", cableStatusChangeAlert.PreviousState.GetReportString());
             }
             else if (alertData.Value is ThermalTripAlert thermalTripAlert)
             {
-                var result = thermalTripAlert.ChangeType<ThermalTripAlert>();
                 exportResult
                     .AppendElement(3, "EventSource", "0x2")
                     .AppendElement(3, "EventType", "0x1")
-                    .AppendEventCodeAndDescr((uint)result.EventCode);
+                    .AppendEventCodeAndDescr((uint)thermalTripAlert.EventCode);
             }
             else if (alertData.Value is BiosLedBiosLogAlert biosLedBiosLogAlert)
             {
@@ -168,7 +164,6 @@ namespace Torritix.DataVault.Analysis
             }
             else if (alertData.Value is EpsaScanFailureAlert epsaScanFailureAlert)
             {
-                _ = epsaScanFailureAlert.ChangeType<EpsaScanFailureAlert>();
                 var DiagType = epsaScanFailureAlert.DiagnosticVersion switch
                 {
                     >= 0x0300 and < 0x1000 => " MpMemory",
@@ -187,13 +182,12 @@ namespace Torritix.DataVault.Analysis
                     .AppendElement(3, "ErrorCode", $"{(epsaScanFailureAlert.ErrorCode >> 16):X4}"+":"+$"{((epsaScanFailureAlert.ErrorCode & 0xFFFF)):X4}" )
                     .AppendElement(3, "ValidationCode", epsaScanFailureAlert.ValidationCode);
 
-                SybeFen.Utils.SetRegistryValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Torritix Inc.\\DellDataVault\\", "LastBiosLogAlertTimeStamp", Microsoft.Win32.RegistryValueKind.QWord, (long)epsaScanFailureAlert.Timestamp.ToDateTimeOffset().ToFileTime());
+                SybeFen.Utils.SetRegistryValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Torritix Inc.\\DellDataVault\\", "LastBiosLogAlertTimeStamp", Microsoft.Win32.RegistryValueKind.QWord, epsaScanFailureAlert.Timestamp.ToDateTimeOffset().ToFileTime());
             }
             else if (alertData.Value is FreefallEventAlert freefallEventAlert)
             {
-                var result = freefallEventAlert.ChangeType<FreefallEventAlert>();
                 _ = exportResult
-                    .AppendElement(3, "Start_FileTimestamp", $"{result.Start.ToDateTime().ToFileTimeUtc()}" );
+                    .AppendElement(3, "Start_FileTimestamp", $"{freefallEventAlert.Start.ToDateTime().ToFileTimeUtc()}" );
             }
 
             return exportResult;

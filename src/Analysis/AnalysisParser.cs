@@ -283,8 +283,7 @@ public static class AnalysisParser
 
         var exportResult = new StringBuilder();
 
-        int index = 0;
-        var exportResultOne = infoList.ElementAtOrDefault(index)?.Value;
+        var exportResultOne = infoList.ElementAtOrDefault(0)?.Value;
 
         if (ParamTable.IsEnabled(DpsParams.PM_TOTALTIMEON))
         {
@@ -337,8 +336,7 @@ public static class AnalysisParser
 
         var exportResult = new StringBuilder();
 
-        int index = 0;
-        var exportResultOne = infoList.ElementAtOrDefault(index)?.Value;
+        var exportResultOne = infoList.ElementAtOrDefault(0)?.Value;
 
         if (exportResultOne is null || (!exportResultOne.BrightnessAvgOnAdapter.HasValue && !exportResultOne.BrightnessAvgOnBattery.HasValue))
             return string.Empty;
@@ -1037,8 +1035,7 @@ public static class AnalysisParser
     {
         var exportResult = new StringBuilder();
 
-        int index = 0;
-        var exportResultOne = infoList != null ? infoList.ElementAtOrDefault(index)?.Value : null;
+        var exportResultOne = infoList != null ? infoList.ElementAtOrDefault(0)?.Value : null;
 
         if (ParamTable.IsEnabled(DpsParams.PM_NUMS5EVENTS))
         {

@@ -289,7 +289,7 @@ namespace Torritix.DataVault.SybeFen
                 return string.Empty;
             }
 
-            string retXml = args.RequestId switch
+            return args.RequestId switch
             {
                 (int)DDVLITE_ANALYSIS.PHYSICAL_DISK_DATA => AnalysisParser.ParsePhysicalDiskAnalysis(args,
                     TaskAnalysis<PhysicalDiskAnalysis>(startTime, endTime)),
@@ -325,8 +325,6 @@ namespace Torritix.DataVault.SybeFen
                     args, RetrieveAlertHistoricalData(typeof(WERBsodAlert))?.Select(x => ((StampedDatatypeItem)x).Value.ChangeType<WERBsodAlert>())),
                 _ => string.Empty
             };
-
-            return retXml;
         }
 
         public void Log(string msg)

@@ -347,18 +347,17 @@ namespace Torritix.DataVault.SybeFen
                             await foreach (var stampedDatatypeItem
                                 in _clientSdk.CollectDatatypeAsync<ProtobufType>(ItemId.All, maximumAge, cancellationTokenSource.Token))
                             {
-                                var protobufData = stampedDatatypeItem.Value as IMessage;
                                 itemCount++;
                                 if (stampedDatatypeItem.ItemId is not null)
                                 {
                                     if (!modelId_table.TryGetValue(stampedDatatypeItem.ItemId, out modelId))
                                     {
-                                        modelId_table[stampedDatatypeItem.ItemId] = (uint)(modelId = (uint)modelId_table.Count);
+                                        modelId_table[stampedDatatypeItem.ItemId] = modelId = (uint)modelId_table.Count;
                                     }
                                 }
 
                                 var entry = new EntryDataType();
-                                var parserResult = entry.ParseProtoBufData(protobufData!,
+                                var parserResult = entry.ParseProtoBufData(stampedDatatypeItem.Value,
                                                                            (ulong)stampedDatatypeItem.Timestamp.ToFileTime(),
                                                                            stampedDatatypeItem?.ItemId,
                                                                            ref modelId);
@@ -383,18 +382,17 @@ namespace Torritix.DataVault.SybeFen
                             await foreach (var stampedDatatypeItem
                                 in _clientSdk.RetrieveDataAsync<ProtobufType>(ItemId.All, startTime, endTime, cancellationTokenSource.Token))
                             {
-                                var protobufData = stampedDatatypeItem.Value as IMessage;
                                 itemCount++;
                                 if (stampedDatatypeItem.ItemId is not null)
                                 {
                                     if (!modelId_table.TryGetValue(stampedDatatypeItem.ItemId, out modelId))
                                     {
-                                        modelId_table[stampedDatatypeItem.ItemId] = (uint)(modelId = (uint)modelId_table.Count);
+                                        modelId_table[stampedDatatypeItem.ItemId] = modelId = (uint)modelId_table.Count;
                                     }
                                 }
 
                                 var entry = new EntryDataType();
-                                var parserResult = entry.ParseProtoBufData(protobufData!,
+                                var parserResult = entry.ParseProtoBufData(stampedDatatypeItem.Value,
                                                                            (ulong)stampedDatatypeItem.Timestamp.ToFileTime(),
                                                                            stampedDatatypeItem?.ItemId,
                                                                            ref modelId);

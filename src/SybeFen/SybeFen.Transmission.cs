@@ -80,7 +80,6 @@ public class SybeFenTransmission : BaseShim
 
     public override void RegistrationAppId()
     {
-        const string marker = nameof(RegistrationAppId);
         try
         {
             lock (_clientSdkSync)
@@ -90,7 +89,7 @@ public class SybeFenTransmission : BaseShim
                     return;
                 }
                 DtpStatus status = _clientSdk.GetDtpStatusAsync().Result;
-                _log.Error($"{marker} Transmission SubAgent status = {status}.");
+                _log.Error($"{nameof(RegistrationAppId)} Transmission SubAgent status = {status}.");
                 if (status is not DtpStatus.Available)
                 {
                     return;
