@@ -290,7 +290,7 @@ public static class AnalysisParser
             exportResult.AppendElement(1, "Hours_On", exportResultOne.HoursOn, true);
         }
 
-        if (args.ChassisType == 2)
+        if (args.ChassisType == (int)TimeConfiguration.ChassisType.Laptop)
         {
             if (ParamTable.IsEnabled(DpsParams.PM_TOTALTIMEONAC))
             {
@@ -427,7 +427,7 @@ public static class AnalysisParser
         var exportResult = new StringBuilder();
 
         int index = 0;
-        string elementName = args.ChassisType == 2 ? @"NBFan" : @"DTFan";
+        string elementName = args.ChassisType == (int)TimeConfiguration.ChassisType.Laptop ? @"NBFan" : @"DTFan";
         foreach (var data in infoList.Select(x => x.Value))
         {
             exportResult
@@ -520,7 +520,7 @@ public static class AnalysisParser
 
     public static string ParseFreeFallIncidentHistorical(TELNEVELRequestStruct args, IEnumerable<FreefallEventAlert> infoList)
     {
-        if (args.ChassisType != 2)
+        if (args.ChassisType != (int)TimeConfiguration.ChassisType.Laptop)
             return string.Empty;
 
         var exportResult = new StringBuilder();
@@ -541,7 +541,7 @@ public static class AnalysisParser
 
     public static string ParseLidStateAnalysis(TELNEVELRequestStruct args, List<StampedDatatypeItem<LidStateAnalysis>> infoList)
     {
-        if (args.ChassisType != 2)
+        if (args.ChassisType != (int)TimeConfiguration.ChassisType.Laptop)
             return string.Empty;
 
         var exportResult = new StringBuilder();

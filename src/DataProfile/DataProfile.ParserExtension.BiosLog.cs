@@ -45,7 +45,7 @@ namespace Torritix.DataVault.DataProfile
             data.EntryHdr.TimeStamp = collectionTime;
 
             // Event Type
-            data.EventType = 0x09;
+            data.EventType = EventLogType.PowerUnit;
 
             // Event Code
             data.EventCode = (ushort)info.EventCode;
@@ -63,7 +63,7 @@ namespace Torritix.DataVault.DataProfile
             data.EntryHdr.TimeStamp = collectionTime;
 
             // Event Type
-            data.EventType = 0x00;
+            data.EventType = EventLogType.Post;
 
             // Event Code
             data.EventCode = (ushort)info.EventCode;
@@ -81,7 +81,7 @@ namespace Torritix.DataVault.DataProfile
             data.EntryHdr.TimeStamp = collectionTime;
 
             // Event Type
-            data.EventType = 0x01;
+            data.EventType = EventLogType.Temperature;
 
             // Event Code
             data.EventCode = (ushort)info.EventCode;
@@ -99,7 +99,7 @@ namespace Torritix.DataVault.DataProfile
             data.EntryHdr.TimeStamp = collectionTime;
 
             // Event Type
-            data.EventType = 0x0F;
+            data.EventType = EventLogType.PostError;
 
             // Event Code
             data.EventCode = (ushort)info.EventCode;

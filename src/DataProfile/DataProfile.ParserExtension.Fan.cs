@@ -27,7 +27,7 @@ namespace Torritix.DataVault.DataProfile
                 return;
             }
 
-            Summarydata.EntryHdr.TypeCode = 127u;
+            Summarydata.EntryHdr.TypeCode = (uint)Profile_PeriodicTableTypes.PERIODIC_TABLE_TYPE_SUMMARY;
             Summarydata.EntryHdr.SubCode = 3u | (index << 16);
             Summarydata.EntryHdr.TimeStamp = collectionTime;
             Summarydata.EntryHdr.structLength = (uint)Marshal.SizeOf(Summarydata);

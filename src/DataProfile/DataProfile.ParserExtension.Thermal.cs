@@ -29,7 +29,7 @@ namespace Torritix.DataVault.DataProfile
                 return;
             }
 
-            summaryData.EntryHdr.TypeCode = 127u;
+            summaryData.EntryHdr.TypeCode = (uint)Profile_PeriodicTableTypes.PERIODIC_TABLE_TYPE_SUMMARY;
             summaryData.EntryHdr.SubCode = 7u | (index << 16);
             summaryData.EntryHdr.structLength = (uint)Marshal.SizeOf<ThermistorSummaryEntry>(summaryData);
 

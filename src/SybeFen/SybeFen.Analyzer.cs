@@ -271,7 +271,7 @@ namespace Torritix.DataVault.SybeFen
             AnalysisParser.SetSybeFenCollector(sybeFenCollector);
 
             // Enable Wifi/SW info for Lite 2.x
-            if (args.RequestId == 1015)
+            if (args.RequestId == (int)DDVLITE_ANALYSIS.INSIGHT_REQUIREMENT_DATA)
             {
                 // Historical collection was removed in DTP 4.8 and ignore this warning
                 var nullTimeSpanOffset = default(TimeSpan);
