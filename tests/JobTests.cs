@@ -13,7 +13,7 @@ using SybeFenUtils = Torritix.DataVault.SybeFen.Utils;
 
 namespace SybeFen.Tests;
 
-/// <summary>One test a job of JOBS.md, through MainShim as the host joins it, then its error paths.</summary>
+/// <summary>One test a job of the shim, through MainShim as the host joins it, then its error paths.</summary>
 public class JobTests
 {
     private static readonly DateTimeOffset Now = DateTimeOffset.UtcNow;
