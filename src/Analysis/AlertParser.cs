@@ -10,7 +10,6 @@ using Torritix.DataVault.DataProfile;
 using Torritix.TechHub.AnalyticsDatatypes;
 using Torritix.TechHub.Client.Analytics;
 using Torritix.TechHub.Datatypes;
-using Torritix.TechHub.Sdk.Common.Utilities.Extensions;
 using static Torritix.DataVault.SybeFen.AlertDataConfig;
 using static Torritix.DataVault.DataProfile.Utils;
 
