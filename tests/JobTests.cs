@@ -70,6 +70,7 @@ public class JobTests
         using var platform = new Platform();
         platform.Add("Thermal_0", Now, new ThermalInfo { Location = ThermalLocation.Cpu, TemperatureInCelsius = 61 })
             .Add("Thermal_1", Now, new ThermalInfo { Location = ThermalLocation.Ambient, TemperatureInCelsius = 34 })
+            .Add("Thermal_2", Now, new ThermalInfo { Location = ThermalLocation.Video })
             .Add("Fan_0", Now, Fan(2000))
             .Add("PowerPlan_0", Now, new PowerPlan { Name = "Balanced", ACMode = new() { SleepAfterSeconds = 600 }, DCMode = new() { DisplayBrightnessPercentage = 40 }, Active = true })
             .Add("App_0", Now, new InstalledApplicationInfo { Name = "Notepad++", Version = "8.1" })
@@ -78,7 +79,7 @@ public class JobTests
         Assert.True(platform.Start());
 
         var entries = platform.Collector.RetrieveInfo<ThermalInfo, ThermistorPeriodicDataEntry>()!;
-        Assert.Equal([(0u, 61u), (1u, 34u)], entries.Select(x => (x.EntryData.ThermNum, x.EntryData.Temperature)).Order());
+        Assert.Equal([(0u, 61u), (1u, 34u), (2u, 0u)], entries.Select(x => (x.EntryData.ThermNum, x.EntryData.Temperature)).Order());
         Assert.All(entries, x => Assert.Equal((ulong)Now.ToFileTime(), x.EntryData.EntryHdr.TimeStamp));
         var plan = Assert.Single(platform.Collector.RetrieveInfo<PowerPlan, PowerPlanEntryData>()!).EntryData;
         Assert.Equal(("0", "600", "40"), (plan.AcDisplayBrightness, plan.AcSleepAfter, plan.DcDisplayBrightness));
@@ -208,15 +209,19 @@ public class JobTests
         platform.Add("Battery_1", Now.AddMinutes(-5), new BatterySoftFailureAlert { ManufacturerAccessCode = 0x1234, Eppid = "CN0ABC" });
         Assert.True(platform.Start());
 
-        Assert.True(platform.Analyzer.InitAlert("SVC7TAG"));
-        for (var i = 0; i < 50 && platform.AlertFiles().Length == 0; i++) await Task.Delay(100);
-        Assert.True(platform.Analyzer.StopAlertThread());
-        Assert.True(await Task.Run(platform.Analyzer.StopAlertThread));
-        platform.Agent.StopThread();
+        async Task<string[]> Subscribe(int files)
+        {
+            Assert.True(platform.Analyzer.InitAlert("SVC7TAG"));
+            for (var i = 0; i < 50 && platform.AlertFiles().Length < files; i++) await Task.Delay(100);
+            Assert.True(platform.Analyzer.StopAlertThread());
+            Assert.True(await Task.Run(platform.Analyzer.StopAlertThread));
+            return platform.AlertFiles();
+        }
 
-        var file = Assert.Single(platform.AlertFiles());
+        var file = Assert.Single(await Subscribe(1));
         Assert.StartsWith("SVC7TAG-DCSA_Alerts_", Path.GetFileName(file).TrimStart('\\'));
         Assert.Contains("<MACode>0x1234</MACode>", File.ReadAllText(file));
+        Assert.Equal(2, (await Subscribe(2)).Length); // subscribed again after a stop
     }
 
     [Fact]

@@ -19,7 +19,7 @@ namespace Torritix.DataVault.DataProfile
             periodicData.EntryHdr.structLength = (uint)Marshal.SizeOf(periodicData);
             periodicData.ThermNum = index;
 
-            periodicData.Temperature = (uint)info.TemperatureInCelsius.Value;
+            periodicData.Temperature = (uint)(info.TemperatureInCelsius ?? 0);
         }
 
         public static void ParseThermistorSummaryData(this ref ThermistorSummaryEntry summaryData, ThermalInfo info, ulong collectionTime, ref uint index)

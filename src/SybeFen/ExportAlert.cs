@@ -70,7 +70,7 @@ namespace Torritix.DataVault.SybeFen
                 path = DefaultSummaryLocation;
             }
 
-            return path.Trim('\\') + @"\";
+            return path.TrimEnd('\\') + @"\";
         }
 
         private static string GetAlertFullPath(DateTime timeData)

@@ -20,7 +20,7 @@ namespace Torritix.DataVault.SybeFen
 {
     public partial class SybeFenAnalyzer : BaseShim
     {
-        private readonly CancellationTokenSource _alertCts = new ();
+        private CancellationTokenSource _alertCts = new ();
         private readonly AutoResetEvent _alertSignal = new (false);
         private readonly AutoResetEvent _initOrStopCompletedSignal = new (false);
         private readonly AutoResetEvent _mainLoopSignal = new (false);
@@ -29,7 +29,7 @@ namespace Torritix.DataVault.SybeFen
         private string _serviceTag = "NonVendor"; // So we will export files with this prefix without PC ServiceTag
 
         private readonly ClientAppId _clientAppId = new ClientAppId(@"00000000-0000-0000-0000-000000000000");
-        private static bool IsSubscribed = false;
+        private bool IsSubscribed = false;
         private readonly TimeSpan TaskTimeout = TimeSpan.FromMinutes(5);
 
         public bool InitAlert(string serviceTag)
@@ -65,6 +65,7 @@ namespace Torritix.DataVault.SybeFen
                     return false;
                 }
 
+                _alertCts = new CancellationTokenSource(); // a stopped subscription's token stays cancelled
                 var task = new Thread(ParseAlertThread);
                 task.Start();
                 Task.Run(async () =>
@@ -159,12 +160,15 @@ namespace Torritix.DataVault.SybeFen
             while (_alertCts.Token.IsCancellationRequested is false)
             {
                 _alertSignal.WaitOne();
-                while (_alertDataQueue.Any())
+                while (true)
                 {
                     StampedAlertDatatypeItem? alertData = null;
                     lock (_alertDataQueue)
                     {
-                        alertData = _alertDataQueue.Dequeue();
+                        if (!_alertDataQueue.TryDequeue(out alertData))
+                        {
+                            break;
+                        }
                     }
                     var exportAlert = GetPeriodicDataAlertContent(alertData!);
                     if (string.IsNullOrEmpty(exportAlert) is false)
