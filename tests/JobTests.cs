@@ -36,6 +36,20 @@ public class JobTests
     }
 
     [Fact]
+    public void AClientRegisteredOrUnregisteredAlreadyIsNoFailure()
+    {
+        using var platform = new Platform();
+        platform.Instrumentation.InitializeAsync(new ClientAppId(Guid.Empty.ToString()), default).Wait();
+        Assert.True(platform.Start());
+        Assert.True(platform.Collector.IsInitialized && platform.Collector.IsAppIdRegistered);
+
+        platform.Instrumentation.UnregisterAsync(default).Wait();
+        Assert.True(platform.Shim.Unregister());
+        Assert.All(new BaseShim[] { platform.Collector, platform.Analyzer, platform.Transmission }, shim => Assert.False(shim.IsInitialized));
+        Assert.Contains("has been unregistered already", platform.Log);
+    }
+
+    [Fact]
     public void PlatformDownRegistersNothingAndEveryJobReturnsEmpty()
     {
         using var platform = new Platform(up: false);

@@ -19,13 +19,14 @@ public sealed class Platform : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("sybefen-").FullName;
     private readonly Dictionary<string, List<string>> _items = new();
-    private readonly ManualResetEventSlim _available = new();
+    private readonly CountdownEvent _available = new(3); // one availability event a client SDK
     private readonly StringWriter _log = new();
     private readonly TextWriter _standardError = Console.Error;
 
     public string Folder { get; }
     public string Alerts { get; }
     public Agent Agent { get; }
+    public InstrumentationClientSdk Instrumentation { get; }
     public MainShim Shim { get; }
     public string Log => _log.ToString();
     public SybeFenCollector Collector => Shim.GetShimObject<SybeFenCollector>()!;
@@ -41,9 +42,10 @@ public sealed class Platform : IDisposable
         Torritix.DataVault.SybeFen.Utils.SetRegistryValue(Torritix.DataVault.SybeFen.Utils.TorritixDataVaultKeyName,
             "SummaryLocation", RegistryValueKind.String, Alerts);
         Console.SetError(TextWriter.Synchronized(_log));
-        Agent = new Agent([new InstrumentationClientSdk(Folder), new AnalyticsClientSdk(Folder), new TransmissionClientSdk(Folder)]);
+        Instrumentation = new InstrumentationClientSdk(Folder);
+        Agent = new Agent([Instrumentation, new AnalyticsClientSdk(Folder), new TransmissionClientSdk(Folder)]);
         Shim = new MainShim(Agent, Agent.CreateLog("test"));
-        Shim.ClientSdkAvailable += (_, _) => _available.Set();
+        Shim.ClientSdkAvailable += (_, _) => _available.Signal();
     }
 
     /// <summary>Stores one item of its datatype in the platform data folder.</summary>
@@ -56,7 +58,7 @@ public sealed class Platform : IDisposable
         return this;
     }
 
-    /// <summary>Starts the agent; true when MainShim reports the client SDKs available.</summary>
+    /// <summary>Starts the agent; true when MainShim has reported the client SDKs available on each SDK's event.</summary>
     public bool Start()
     {
         Agent.StartThread();

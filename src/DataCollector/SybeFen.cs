@@ -175,7 +175,7 @@ namespace Torritix.DataVault.DataCollector
                     try
                     {
                         _clientSdk.UnregisterAsync()
-                        .Wait();
+                        .GetAwaiter().GetResult();
                         return true;
                     }
                     catch (ClientNotRegisteredException ex)
@@ -290,7 +290,7 @@ namespace Torritix.DataVault.DataCollector
                     try
                     {
                         _clientSdk.UnregisterAsync()
-                            .Wait();
+                            .GetAwaiter().GetResult();
                     }
                     catch (ClientNotRegisteredException ex)
                     {
@@ -305,7 +305,7 @@ namespace Torritix.DataVault.DataCollector
                     {
                         _clientSdk
                         .RegisterAsync()
-                        .Wait();
+                        .GetAwaiter().GetResult();
                         _appIdRegistered = true;
                     }
                     catch (ClientAlreadyRegisteredException ex)
@@ -458,7 +458,7 @@ namespace Torritix.DataVault.DataCollector
 
                     using (cancellationTokenSource)
                     {
-                        if (!Task.Run(async () =>
+                        var retrieveTask = Task.Run(async () =>
                         {
                             IAsyncEnumerable<StampedDatatypeItem<ProtobufType>> enumerable;
                             if (startTime == default && endTime == default)
@@ -476,10 +476,12 @@ namespace Torritix.DataVault.DataCollector
                                 infos.Add(item);
 							}
 
-                        }).Wait(TaskTimeout))
+                        });
+                        if (!retrieveTask.Wait(TaskTimeout))
                         {
                             _log.Error_("Error from SybeFen").Warning_("RetrieveInfo: Canceling Client SDK testing task as it did not finish on time");
                             cancellationTokenSource.Cancel();
+                            Task.WhenAny(retrieveTask).Wait(); // the cancelled task stops adding to the list before it is returned
                         }
 
                         _log.Info_($"{nameof(RetrieveInfo)}.{typeof(ProtobufType).Name}: got total {infos.Count}");
@@ -584,7 +586,10 @@ namespace Torritix.DataVault.DataCollector
 
                 try
                 {
-                    Task.WhenAll(retrieveInfoTaskList);
+                    if (!Task.WhenAll(retrieveInfoTaskList).Wait(TaskTimeout))
+                    {
+                        cancellationTokenSource.Cancel();
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -631,7 +636,7 @@ namespace Torritix.DataVault.DataCollector
                     var cancellationTokenSource = new CancellationTokenSource();
                     using (cancellationTokenSource)
                     {
-                        if (!Task.Run(async () =>
+                        var retrieveTask = Task.Run(async () =>
                         {
                             IAsyncEnumerable<StampedDatatypeItem<ProtobufType>> enumerable;
                             if (startTime == default && endTime == default)
@@ -682,10 +687,12 @@ namespace Torritix.DataVault.DataCollector
                                 await enumerator.DisposeAsync();
                             }
 
-                        }).Wait(TaskTimeout))
+                        });
+                        if (!retrieveTask.Wait(TaskTimeout))
                         {
                             _log.Warning_("RetrieveInfo: Canceling Client SDK testing task as it did not finish on time");
                             cancellationTokenSource.Cancel();
+                            Task.WhenAny(retrieveTask).Wait(); // the cancelled task stops adding to the list before it is returned
                         }
 
                         _log.Info_($"{nameof(RetrieveInfo)}: Get total {ret.Count} item(s) for {typeof(ProtobufType).Name}");

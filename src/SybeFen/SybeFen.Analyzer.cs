@@ -87,6 +87,7 @@ namespace Torritix.DataVault.SybeFen
             {
                 if (clientSdk is not null && _clientSdk != clientSdk)
                 {
+                    _clientSdk?.DtpAvailabilityChanged -= changed;
                     _clientSdk = clientSdk;
 
                     _clientSdk.DtpAvailabilityChanged += changed;
@@ -144,7 +145,7 @@ namespace Torritix.DataVault.SybeFen
                     try
                     {
                         _cts = new CancellationTokenSource();
-                        _clientSdk!.InitializeAsync(_clientAppId, _cts.Token).Wait();
+                        _clientSdk!.InitializeAsync(_clientAppId, _cts.Token).GetAwaiter().GetResult();
                         IsAppIdRegistered = true;
                     }
                     catch (Torritix.TechHub.Sdk.Exceptions.Configuration.ClientAlreadyRegisteredException ex)
@@ -207,7 +208,7 @@ namespace Torritix.DataVault.SybeFen
                 {
                     List<Torritix.TechHub.Sdk.BaseClientSdk.StampedDatatypeItem<ProtobufType>> infos = new();
                     using var cancellationTokenSource = new CancellationTokenSource();
-                    var result = Task.Run(async () =>
+                    var analysisTask = Task.Run(async () =>
                     {
                         _log.Warning_($"{nameof(TaskAnalysis)}: [DTPSHIM] RunCustomAnalysisAsync " +
                             $"({typeof(ProtobufType)}" +
@@ -221,13 +222,14 @@ namespace Torritix.DataVault.SybeFen
                         {
                             infos.Add(info);
                         }
-                    }).Wait(TaskTimeout);
+                    });
 
-                    if (!result)
+                    if (!analysisTask.Wait(TaskTimeout))
                     {
                         // Timeouted
                         _log.Error_().Warning_($"{nameof(TaskAnalysis)}: Canceling Client SDK testing task as it did not finish on time");
                         cancellationTokenSource.Cancel();
+                        Task.WhenAny(analysisTask).Wait(); // the cancelled task stops adding to the list before it is returned
                     }
                     _log.Info_($"{nameof(TaskAnalysis)}.{typeof(ProtobufType).Name}: got total {infos.Count}");
                     return infos;

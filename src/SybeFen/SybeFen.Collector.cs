@@ -79,6 +79,7 @@ namespace Torritix.DataVault.SybeFen
             {
                 if (iSdk is not null && _clientSdk != iSdk)
                 {
+                    _clientSdk?.DtpAvailabilityChanged -= changed;
                     _clientSdk = iSdk;
                     _clientSdk.DtpAvailabilityChanged += changed;
                     _log.Info_("InitClientSdk initialized Instrumentation Client Sdk Plugin.");
@@ -189,7 +190,7 @@ namespace Torritix.DataVault.SybeFen
                     try
                     {
                         _cts = new CancellationTokenSource();
-                        _clientSdk!.InitializeAsync(_clientAppId, _cts.Token).Wait();
+                        _clientSdk!.InitializeAsync(_clientAppId, _cts.Token).GetAwaiter().GetResult();
                         IsAppIdRegistered = true;
                     } catch (ClientAlreadyRegisteredException ex)
                     {
@@ -283,6 +284,7 @@ namespace Torritix.DataVault.SybeFen
                     {
                         _log.Error_("Error from SybeFenCollector").Warning_($"{logPrefix}: Canceling ClientSdk collect/retrieve task due to not finish on time");
                         cancellationTokenSource.Cancel();
+                        Task.WhenAny(collectRetrieveTask).Wait(); // the cancelled task stops adding to the list before it is returned
                     }
                     _log.Info_($"{logPrefix}: [DTPSHIM] {sdkCallLog}: got total {stampedDatatypeItems.Count} item(s)");
                     return stampedDatatypeItems;
@@ -416,6 +418,7 @@ namespace Torritix.DataVault.SybeFen
                     {
                         _log.Warning_($"{logPrefix}: Canceling ClientSdk collect/retrieve task due to not finish on time");
                         cancellationTokenSource.Cancel();
+                        Task.WhenAny(collectRetrieveTask).Wait(); // the cancelled task stops adding to the list before it is returned
                     }
                     _log.Info_($"{logPrefix}: ClientSdk got total {entries.Count} item(s)");
                     return entries;

@@ -61,6 +61,7 @@ public class SybeFenTransmission : BaseShim
         {
             if (sdk != null && _clientSdk != sdk)
             {
+                _clientSdk?.DtpAvailabilityChanged -= changed;
                 _clientSdk = sdk;
                 _clientSdk.DtpAvailabilityChanged += changed;
                 _log.Info_("InitClientSdk initialized Transmission Client Sdk Plugin.");
@@ -98,7 +99,7 @@ public class SybeFenTransmission : BaseShim
                 try
                 {
                     _cts = new CancellationTokenSource();
-                    _clientSdk.InitializeAsync(_clientAppId, _cts.Token).Wait();
+                    _clientSdk.InitializeAsync(_clientAppId, _cts.Token).GetAwaiter().GetResult();
                     IsAppIdRegistered = true;
                 }
                 catch (ClientAlreadyRegisteredException e)

@@ -85,7 +85,7 @@ namespace Torritix.DataVault.SybeFen
                             continue;
                         }
 
-                        shim?.UnregisterAsync()?.Wait();
+                        shim?.UnregisterAsync()?.GetAwaiter().GetResult();
                     }
                     catch (TechHub.Sdk.Exceptions.Configuration.ClientNotRegisteredException ex)
                     {
@@ -95,19 +95,17 @@ namespace Torritix.DataVault.SybeFen
                     {
                         _log.Error_("Unregister(): [DTPSHIM] UnregisterAsync " + ex.Message);
                         result = false;
+                        continue;
                     }
 
-                    if (result)
+                    // Reset
+                    try
                     {
-                        // Reset
-                        try
-                        {
-                            shim.IsInitialized = false;
-                            shim.IsStopped = true;
-                        }
-                        catch (System.Exception)
-                        {
-                        }
+                        shim.IsInitialized = false;
+                        shim.IsStopped = true;
+                    }
+                    catch (System.Exception)
+                    {
                     }
                 }
             }

@@ -70,10 +70,10 @@ namespace Torritix.TechHub.Sdk.BaseClientSdk
         public Task<DtpStatus> GetDtpStatusAsync() => Task.FromResult(Directory.Exists(DataFolder) ? DtpStatus.Up : DtpStatus.Down);
 
         public Task InitializeAsync(ClientAppId clientAppId, CancellationToken ct) => Interlocked.Exchange(ref _registered, 1) == 0
-            ? Task.CompletedTask : throw new ClientAlreadyRegisteredException($"{GetType().Name}: client {clientAppId} is already registered.");
+            ? Task.CompletedTask : Task.FromException(new ClientAlreadyRegisteredException($"{GetType().Name}: client {clientAppId} is already registered."));
 
         public Task<bool> UnregisterAsync(CancellationToken ct) => Interlocked.Exchange(ref _registered, 0) == 1
-            ? Task.FromResult(true) : throw new ClientNotRegisteredException($"{GetType().Name}: no client is registered.");
+            ? Task.FromResult(true) : Task.FromException<bool>(new ClientNotRegisteredException($"{GetType().Name}: no client is registered."));
 
         protected static MessageDescriptor DescriptorOf(Type datatype) => ((IMessage)Activator.CreateInstance(datatype)!).Descriptor;
 
